@@ -13,7 +13,7 @@ using System.Windows.Forms;
 
 public class Instalador : Form
 {
-    private const string URL_AGENTE = "https://www.suporte-remoto.example:4430/meshagents?id=4&meshid=MESH_ID_PLACEHOLDER";
+    private readonly string URL_AGENTE = Environment.GetEnvironmentVariable("URL_AGENTE") ?? "https://www.suporte-remoto.example:4430/meshagents?id=4&meshid=MESH_ID_PLACEHOLDER";
 
     private readonly Color AZUL = Color.FromArgb(21, 101, 192);
 
