@@ -128,7 +128,9 @@ public class InstaladorTestes : IDisposable
         string exe = typeof(Instalador).Assembly.Location;
         using (Process p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + argumentos) { UseShellExecute = false }))
         {
-            Assert.True(p.WaitForExit(60000), "o instalador nao fechou sozinho");
+            bool fechou = p.WaitForExit(60000);
+            if (!fechou) p.Kill();
+            Assert.True(fechou, "o instalador nao fechou sozinho");
             return p.ExitCode;
         }
     }
