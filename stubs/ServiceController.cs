@@ -21,6 +21,11 @@ namespace System.ServiceProcess
             return Path.Combine(Path.GetTempPath(), "Servicos");
         }
 
+        private string Arquivo()
+        {
+            return Path.Combine(Pasta(), ServiceName);
+        }
+
         public ServiceController(string nome)
         {
             ServiceName = nome;
@@ -32,10 +37,9 @@ namespace System.ServiceProcess
         {
             get
             {
-                string arquivo = Path.Combine(Pasta(), ServiceName);
-                if (!File.Exists(arquivo))
+                if (!File.Exists(Arquivo()))
                     throw new InvalidOperationException("Serviço " + ServiceName + " não existe.");
-                return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), File.ReadAllText(arquivo).Trim());
+                return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), File.ReadAllText(Arquivo()).Trim());
             }
         }
 
@@ -51,7 +55,7 @@ namespace System.ServiceProcess
         public void Start()
         {
             if (Status != ServiceControllerStatus.Running)
-                File.WriteAllText(Path.Combine(Pasta(), ServiceName), ServiceControllerStatus.Running.ToString());
+                File.WriteAllText(Arquivo(), ServiceControllerStatus.Running.ToString());
         }
 
         public void WaitForStatus(ServiceControllerStatus desejado, TimeSpan tempo)
