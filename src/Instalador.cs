@@ -119,7 +119,7 @@ public class Instalador : Form
 
     public void Acao_click(object sender, EventArgs e)
     {
-        if (btnAcao.Text == "Copiar detalhes")
+        if (btnAcao.Text == "Copiar detalhes" || btnAcao.Text == "Copiado!")
         {
             try { Clipboard.SetText(log.ToString()); btnAcao.Text = "Copiado!"; }
             catch { }
@@ -215,13 +215,15 @@ public class Instalador : Form
                 using (Process proc = Process.Start(psi))
                 {
                     Task<string> lerErro = proc.StandardError.ReadToEndAsync();
-                    saida = proc.StandardOutput.ReadToEnd();
+                    Task<string> lerSaida = proc.StandardOutput.ReadToEndAsync();
                     if (!proc.WaitForExit(180 * 1000))
                     {
-                        try { proc.Kill(); } catch { }
+                        try { proc.Kill(); proc.WaitForExit(); } catch { }
                         Registrar("Instalação passou de 3 minutos");
                     }
-                    saida += lerErro.Result;
+                    // um processo filho pode segurar a saida aberta depois do fim: espera por ela so um pouco
+                    saida = lerSaida.Wait(5000) ? lerSaida.Result : "";
+                    saida += lerErro.Wait(5000) ? lerErro.Result : "";
                     codigo = proc.ExitCode;
                 }
             }

@@ -26,6 +26,7 @@ public class InstaladorTestes : IDisposable
         Directory.CreateDirectory(servido);
         // porta sem ninguem ouvindo, ate um teste subir o servidor
         Environment.SetEnvironmentVariable("URL_AGENTE", "http://127.0.0.1:" + Porta_livre() + "/meshagents?id=4");
+        Environment.SetEnvironmentVariable("AGENTE_SEGURA_SAIDA", null);
     }
 
     public void Dispose()
@@ -55,6 +56,11 @@ public class InstaladorTestes : IDisposable
         Assert.Equal("Running", File.ReadAllText(Path.Combine(servicos, "AllerelSuporteRemoto")));
         Assert.False(File.Exists(Path.Combine(pasta, "AllerelSuporteRemoto64.exe")));
         Assert.EndsWith(" OK", File.ReadAllText(Path.Combine(pasta, "instalacao.log")).TrimEnd());
+
+        // um filho do agente que segura a saida aberta nao trava o instalador
+        File.Delete(Path.Combine(servicos, "AllerelSuporteRemoto"));
+        Environment.SetEnvironmentVariable("AGENTE_SEGURA_SAIDA", "120");
+        Assert.Equal(0, Rodar("/auto"));
     }
 
     [Fact]
