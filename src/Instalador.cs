@@ -288,14 +288,11 @@ public class Instalador : Form
         Registrar(ok ? "OK" : "FALHOU: " + titulo);
         try { File.WriteAllText(Path.Combine(pasta, "instalacao.log"), log.ToString()); } catch { }
 
-        bool resultado = ok;
-        string tituloFinal = titulo;
-        string mensagemFinal = msg;
         this.BeginInvoke((MethodInvoker)delegate
         {
             trabalhando = false;
-            Mostrar_fim(resultado, tituloFinal, mensagemFinal, resultado ? "" : "Copiar detalhes");
-            if (resultado && Modo_auto())
+            Mostrar_fim(ok, titulo, msg, ok ? "" : "Copiar detalhes");
+            if (ok && Modo_auto())
             {
                 System.Windows.Forms.Timer relogio = new System.Windows.Forms.Timer();
                 relogio.Interval = 4000;
